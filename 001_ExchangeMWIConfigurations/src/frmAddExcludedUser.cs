@@ -66,12 +66,12 @@ namespace ExchangeMWI_Configurations
         {
             try
             {
-                DirectorySearcher dssearch = new DirectorySearcher("ldap://" + prefs.Domain);
+                DirectorySearcher dssearch = new DirectorySearcher(new DirectoryEntry("LDAP://" + prefs.Domain));
 
                 dssearch.SearchScope = SearchScope.Subtree;
                 // This filter tests different msExchUMEnabledFlags values from the last-name
                 // search. The two filters must be kept in step by hand if either rule changes.
-                dssearch.Filter = "(&(objectCategory=person)(objectclass=user)(&(!msExchUMEnabledFlags=830)(|(msExchUMEnabledFlags<=829)(msExchUMEnabledFlags=831))))";
+                dssearch.Filter = "(&(objectCategory=person)(objectclass=user)(&(!(msExchUMEnabledFlags=830))(|(msExchUMEnabledFlags<=829)(msExchUMEnabledFlags=831))))";
 
                 dssearch.PropertiesToLoad.Add("cn");
                 dssearch.PropertiesToLoad.Add("proxyAddresses");
@@ -163,7 +163,7 @@ namespace ExchangeMWI_Configurations
         {
             try
             {
-                DirectorySearcher dssearch = new DirectorySearcher("ldap://" + prefs.Domain);
+                DirectorySearcher dssearch = new DirectorySearcher(new DirectoryEntry("LDAP://" + prefs.Domain));
 
                 dssearch.SearchScope = SearchScope.Subtree;
                 // The trailing "*" is appended after escaping, so the search is a prefix match on

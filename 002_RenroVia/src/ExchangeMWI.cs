@@ -71,6 +71,7 @@ namespace RenroVia
                     //if we created Prefs.xml the send an advisory message, stop the service and exit
                     eventLog1.WriteEntry("The service was stopped because no setting where found.", EventLogEntryType.Error, 101);
                     this.Stop();
+                    return;
                 }
             }
 
@@ -562,7 +563,7 @@ namespace RenroVia
             {
                 DirectorySearcher dsLDAP;
 
-                dsLDAP = new System.DirectoryServices.DirectorySearcher("ldap://" + prefs.Domain);
+                dsLDAP = new System.DirectoryServices.DirectorySearcher(new DirectoryEntry("LDAP://" + prefs.Domain));
                 if (DEMO) { dsLDAP.SizeLimit = 5; }
 
                 dsLDAP.SearchScope = SearchScope.Subtree;                   //wildcard subtree search
@@ -575,7 +576,7 @@ namespace RenroVia
                             //http://msdn.microsoft.com/en-us/library/cc708784(v=EXCHG.80).aspx#_msexch_msexcheumenabledflags
 
                             //( [ Fax-1 ] or [ UM-enabled ] or [ Fax-2  or [ UM-disabled ] ) and not [ UM-disabled ]
-                            "(&(!msExchUMEnabledFlags=830)(|(msExchUMEnabledFlags<=829)(msExchUMEnabledFlags=831))))";
+                            "(&(!(msExchUMEnabledFlags=830))(|(msExchUMEnabledFlags<=829)(msExchUMEnabledFlags=831))))";
 
 
 
@@ -836,6 +837,8 @@ namespace RenroVia
                                 currentsvr = spbx.PbxToSipServer();
                                 specPBXfound = true;
                             }
+                            else
+                                currentsvr = DetermineSipServer();
                         }
                         else
                             currentsvr = DetermineSipServer();
