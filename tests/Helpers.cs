@@ -137,7 +137,7 @@ namespace ExchangeMWI.Tests
 
         public void Start()
         {
-            Service = new Program("mono-service.exe", "-d:. -l:service.lock ExchangeMWI.exe", Folder,
+            Service = new Program("mono-service.exe", "-l:ExchangeMWI.lock ExchangeMWI.exe", Folder,
                 new Dictionary<string, string> { { "MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Folder, "eventlog") } });
         }
 
