@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using AdsLib;
 using ExchangeMWI_Configurations;
@@ -16,11 +15,6 @@ namespace ExchangeMWI.Tests
         const string Alice = "ldap://127.0.0.1:3389/cn=Alice Archer,dc=example,dc=local";
         const string Bob = "ldap://127.0.0.1:3389/cn=Bob Baker,dc=example,dc=local";
 
-        static T Field<T>(object o, string name)
-        {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance).GetValue(o);
-        }
-
         static frmAddExcludedUser ShowDialog()
         {
             Prefs prefs = new Prefs { Domain = Paths.Ldap };
@@ -32,10 +26,10 @@ namespace ExchangeMWI.Tests
 
         static TreeView Search(frmAddExcludedUser form, string searchBy, string text)
         {
-            Field<ComboBox>(form, "cbSearchBy").Text = searchBy;
-            Field<TextBox>(form, "textBox1").Text = text;
-            Field<Button>(form, "btnSearch").PerformClick();
-            return Field<TreeView>(form, "tvUserResults");
+            Private.Field<ComboBox>(form, "cbSearchBy").Text = searchBy;
+            Private.Field<TextBox>(form, "textBox1").Text = text;
+            Private.Field<Button>(form, "btnSearch").PerformClick();
+            return Private.Field<TreeView>(form, "tvUserResults");
         }
 
         [Fact]
@@ -49,7 +43,7 @@ namespace ExchangeMWI.Tests
                 Assert.Equal("ldap://127.0.0.1:3389/cn=Carol Cole,dc=example,dc=local", carol.Tag);
                 Assert.Equal(new[] { "SMTP:carol@example.local", "Primary email: carol@example.local", "EUM:1004;phone-context=dialplan.example.local", (string)carol.Tag },
                     carol.Nodes.Cast<TreeNode>().Select(n => n.Text).OrderBy(t => t.StartsWith("ldap")).ThenBy(t => t.StartsWith("EUM")));
-                Assert.Equal("User results: 1", Field<Label>(form, "lblResults").Text);
+                Assert.Equal("User results: 1", Private.Field<Label>(form, "lblResults").Text);
             }
         }
 
@@ -61,7 +55,7 @@ namespace ExchangeMWI.Tests
                 TreeView results = Search(form, "Display Name", "");
                 Assert.Equal(new[] { "Alice Archer", "Bob Baker", "Carol Cole", "Erin Ellis", "Frank Ford", "Grace Green" },
                     results.Nodes.Cast<TreeNode>().Select(n => n.Text).OrderBy(n => n));
-                Assert.Equal("User results: 6", Field<Label>(form, "lblResults").Text);
+                Assert.Equal("User results: 6", Private.Field<Label>(form, "lblResults").Text);
             }
         }
 
@@ -72,7 +66,7 @@ namespace ExchangeMWI.Tests
             {
                 TreeView results = Search(form, "Last Name", "Archer");
                 results.SelectedNode = results.Nodes[0];
-                ToolStripMenuItem addUser = Field<ToolStripMenuItem>(form, "addUserToolStripMenuItem");
+                ToolStripMenuItem addUser = Private.Field<ToolStripMenuItem>(form, "addUserToolStripMenuItem");
                 addUser.PerformClick();
                 Assert.Equal(Alice, form.tvExcludeUsers.Nodes.Cast<TreeNode>().Single().Tag);
                 Assert.Equal(results.Nodes[0].Nodes.Count, form.tvExcludeUsers.Nodes[0].Nodes.Count);
@@ -95,7 +89,7 @@ namespace ExchangeMWI.Tests
                 Assert.Single(form.tvExcludeUsers.Nodes);
 
                 form.tvExcludeUsers.SelectedNode = form.tvExcludeUsers.Nodes[0];
-                Field<ToolStripMenuItem>(form, "removeUserToolStripMenuItem").PerformClick();
+                Private.Field<ToolStripMenuItem>(form, "removeUserToolStripMenuItem").PerformClick();
                 Assert.Empty(form.tvExcludeUsers.Nodes);
             }
         }
@@ -117,8 +111,8 @@ namespace ExchangeMWI.Tests
                     shownExcluded = form.tvExcludeUsers.Nodes.Cast<TreeNode>().Select(n => n.Text + ":" + n.Tag).ToArray();
                     TreeView results = Search(form, "Last Name", "Archer");
                     results.SelectedNode = results.Nodes[0];
-                    Field<ToolStripMenuItem>(form, "addUserToolStripMenuItem").PerformClick();
-                    Field<Button>(form, button).PerformClick();
+                    Private.Field<ToolStripMenuItem>(form, "addUserToolStripMenuItem").PerformClick();
+                    Private.Field<Button>(form, button).PerformClick();
                 };
                 user.Start();
                 typeof(frmAddExcludedUser).Assembly.EntryPoint.Invoke(null, null);

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using System.Xml.Serialization;
 using RenroVia;
@@ -47,6 +48,27 @@ namespace ExchangeMWI.Tests
                 Assert.True(DateTime.Now < end, "Timed out waiting for " + what);
                 Thread.Sleep(200);
             }
+        }
+    }
+
+    /// <summary>Private members of the programs' classes, as their own code uses them.</summary>
+    static class Private
+    {
+        const BindingFlags Flags = BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance;
+
+        public static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, Flags).GetValue(o);
+        }
+
+        public static void Set(object o, string name, object value)
+        {
+            o.GetType().GetField(name, Flags).SetValue(o, value);
+        }
+
+        public static object Call(object o, string method, Type[] types, params object[] args)
+        {
+            return o.GetType().GetMethod(method, Flags, null, types, null).Invoke(o, args);
         }
     }
 
@@ -125,7 +147,7 @@ namespace ExchangeMWI.Tests
         public ServiceRun()
         {
             Directory.CreateDirectory(Folder);
-            foreach (string f in Directory.GetFiles(Paths.Bin))
+            foreach (string f in Directory.GetFiles(Paths.Bin).Where(f => f.EndsWith(".exe") || f.EndsWith(".dll") || f.EndsWith(".config")))
                 File.Copy(f, Path.Combine(Folder, Path.GetFileName(f)));
         }
 
@@ -174,7 +196,7 @@ namespace ExchangeMWI.Tests
                 .ToList();
         }
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             if (Service != null) Service.Dispose();
             try { Directory.Delete(Folder, true); } catch (IOException) { }

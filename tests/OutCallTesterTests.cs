@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using SipOutCallTest;
 using Xunit;
@@ -10,11 +9,6 @@ namespace ExchangeMWI.Tests
     /// <summary>The out-call tester's form against the PBX stand-in (needs an X display).</summary>
     public class OutCallTesterTests
     {
-        static T Field<T>(object o, string name)
-        {
-            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
-        }
-
         [Fact]
         public void CallListsItsProgressUntilTheCallIsFinished()
         {
@@ -23,13 +17,13 @@ namespace ExchangeMWI.Tests
             using (frmSipOutCallTest form = new frmSipOutCallTest())
             {
                 form.Show();
-                Field<TextBox>(form, "txtSipServer").Text = "127.0.0.1";
-                Field<TextBox>(form, "txtPort").Text = port.ToString();
-                Field<TextBox>(form, "txtTo").Text = "98@127.0.0.1";
-                Field<TextBox>(form, "txtFrom").Text = "1001@127.0.0.1";
-                Field<Button>(form, "btnCall").PerformClick();
+                Private.Field<TextBox>(form, "txtSipServer").Text = "127.0.0.1";
+                Private.Field<TextBox>(form, "txtPort").Text = port.ToString();
+                Private.Field<TextBox>(form, "txtTo").Text = "98@127.0.0.1";
+                Private.Field<TextBox>(form, "txtFrom").Text = "1001@127.0.0.1";
+                Private.Field<Button>(form, "btnCall").PerformClick();
 
-                ListBox messages = Field<ListBox>(form, "lbMessages");
+                ListBox messages = Private.Field<ListBox>(form, "lbMessages");
                 Paths.WaitUntil(() => { Application.DoEvents(); return messages.Items.Contains("Call finished"); }, 30,
                     "Call finished in " + string.Join(", ", messages.Items.Cast<string>()));
                 string[] lines = messages.Items.Cast<string>().ToArray();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Xml.Serialization;
 using AdsLib;
 using RenroVia;
@@ -39,6 +38,34 @@ namespace ExchangeMWI.Tests
                 "<mailbox address='erin@example.local'><folder name='inbox'/></mailbox>" +
                 "<mailbox address='frank@example.local'><folder name='voicemail'/></mailbox>" +
                 "</mailboxes>");
+        }
+
+        /// <summary>A service run with PBX and Exchange stand-ins of its own; Alice's message is unread.</summary>
+        class StandInRun : ServiceRun
+        {
+            public readonly Program Pbx, Exchange;
+            public readonly Prefs Prefs;
+
+            public StandInRun()
+            {
+                int sipPort = Paths.FreePort(), exchangePort = Paths.FreePort();
+                SetVoiceMailRead(false);
+                Pbx = Program.SipServer(sipPort);
+                Exchange = Program.Exchange(exchangePort, Path.Combine(Folder, "mailboxes.xml"));
+                Prefs = StandInPrefs(sipPort, exchangePort);
+            }
+
+            public void SetVoiceMailRead(bool read)
+            {
+                WriteMailboxes(Path.Combine(Folder, "mailboxes.xml"), read);
+            }
+
+            public override void Dispose()
+            {
+                Pbx.Dispose();
+                Exchange.Dispose();
+                base.Dispose();
+            }
         }
 
         [Fact]
@@ -84,39 +111,31 @@ namespace ExchangeMWI.Tests
         [Fact]
         public void ServiceLightsAndClearsTheLampsOfTheDirectorysUsers()
         {
-            int sipPort = Paths.FreePort(), exchangePort = Paths.FreePort();
-            using (ServiceRun run = new ServiceRun())
-            using (Program pbx = Program.SipServer(sipPort))
+            using (StandInRun run = new StandInRun())
             {
-                string mailboxes = Path.Combine(run.Folder, "mailboxes.xml");
-                WriteMailboxes(mailboxes, false);
-                using (Program exchange = Program.Exchange(exchangePort, mailboxes))
-                {
-                    Prefs prefs = StandInPrefs(sipPort, exchangePort);
-                    prefs.TurnLampOffOnShutdown = true;
-                    prefs.excludedUsers.Add(new ObjectInfo { Name = "Bob Baker", AdsPath = Bob });
-                    run.WritePrefs(prefs);
-                    run.Start();
+                run.Prefs.TurnLampOffOnShutdown = true;
+                run.Prefs.excludedUsers.Add(new ObjectInfo { Name = "Bob Baker", AdsPath = Bob });
+                run.WritePrefs(run.Prefs);
+                run.Start();
 
-                    string users = run.WaitForEvent(500);
-                    Assert.Equal(new[] { "Alice Archer,1001@127.0.0.1", "Bob Baker,1003@127.0.0.1", "Carol Cole,1004@127.0.0.1", "Erin Ellis,1006@127.0.0.1", "Frank Ford,1007@127.0.0.1" },
-                        users.Substring(users.IndexOf("are: ") + 5).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
-                    pbx.WaitFor("Extension 1001: message waiting lamp ON");
-                    pbx.WaitFor("Extension 1002: message waiting lamp ON");
-                    run.WaitForEvent(251, "Carol Cole");
+                string users = run.WaitForEvent(500);
+                Assert.Equal(new[] { "Alice Archer,1001@127.0.0.1", "Bob Baker,1003@127.0.0.1", "Carol Cole,1004@127.0.0.1", "Erin Ellis,1006@127.0.0.1", "Frank Ford,1007@127.0.0.1" },
+                    users.Substring(users.IndexOf("are: ") + 5).Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries));
+                run.Pbx.WaitFor("Extension 1001: message waiting lamp ON");
+                run.Pbx.WaitFor("Extension 1002: message waiting lamp ON");
+                run.WaitForEvent(251, "Carol Cole");
 
-                    WriteMailboxes(mailboxes, true);
-                    pbx.WaitFor("Extension 1001: message waiting lamp OFF");
-                    pbx.WaitFor("Extension 1002: message waiting lamp OFF");
-                    exchange.WaitFor("FindItem erin@example.local inbox: 0 item(s)");
-                    Assert.Equal(0, exchange.Count("bob@example.local"));
-                    Assert.Equal(1, exchange.Count("carol@example.local"));
+                run.SetVoiceMailRead(true);
+                run.Pbx.WaitFor("Extension 1001: message waiting lamp OFF");
+                run.Pbx.WaitFor("Extension 1002: message waiting lamp OFF");
+                run.Exchange.WaitFor("FindItem erin@example.local inbox: 0 item(s)");
+                Assert.Equal(0, run.Exchange.Count("bob@example.local"));
+                Assert.Equal(1, run.Exchange.Count("carol@example.local"));
 
-                    run.Stop();
-                    foreach (string extension in new[] { "1001", "1002", "1003", "1004", "1006", "1007" })
-                        pbx.WaitFor("Extension " + extension + ": message waiting lamp OFF");
-                    Assert.Equal(1, pbx.Count("Extension 1001: message waiting lamp ON"));
-                }
+                run.Stop();
+                foreach (string extension in new[] { "1001", "1002", "1003", "1004", "1006", "1007" })
+                    run.Pbx.WaitFor("Extension " + extension + ": message waiting lamp OFF");
+                Assert.Equal(1, run.Pbx.Count("Extension 1001: message waiting lamp ON"));
             }
         }
 
@@ -124,25 +143,17 @@ namespace ExchangeMWI.Tests
         [Fact]
         public void ServiceLightsTheLampsByOutCall()
         {
-            int sipPort = Paths.FreePort(), exchangePort = Paths.FreePort();
-            using (ServiceRun run = new ServiceRun())
-            using (Program pbx = Program.SipServer(sipPort))
+            using (StandInRun run = new StandInRun())
             {
-                string mailboxes = Path.Combine(run.Folder, "mailboxes.xml");
-                WriteMailboxes(mailboxes, false);
-                using (Program exchange = Program.Exchange(exchangePort, mailboxes))
-                {
-                    Prefs prefs = StandInPrefs(sipPort, exchangePort);
-                    prefs.sipServers[0].MWIOutcallEnabled = true;
-                    run.WritePrefs(prefs);
-                    run.Start();
+                run.Prefs.sipServers[0].MWIOutcallEnabled = true;
+                run.WritePrefs(run.Prefs);
+                run.Start();
 
-                    pbx.WaitFor("Extension 98 rings, call from <sip:1001@127.0.0.1>");
-                    pbx.WaitFor("Extension 98: call from <sip:1002@127.0.0.1> cancelled");
-                    WriteMailboxes(mailboxes, true);
-                    pbx.WaitFor("Extension 99: call from <sip:1001@127.0.0.1> cancelled");
-                    Assert.Equal(0, pbx.Count("message waiting lamp"));
-                }
+                run.Pbx.WaitFor("Extension 98 rings, call from <sip:1001@127.0.0.1>");
+                run.Pbx.WaitFor("Extension 98: call from <sip:1002@127.0.0.1> cancelled");
+                run.SetVoiceMailRead(true);
+                run.Pbx.WaitFor("Extension 99: call from <sip:1001@127.0.0.1> cancelled");
+                Assert.Equal(0, run.Pbx.Count("message waiting lamp"));
             }
         }
 
@@ -150,50 +161,26 @@ namespace ExchangeMWI.Tests
         [Fact]
         public void ServiceCallsItsPlugins()
         {
-            int sipPort = Paths.FreePort(), exchangePort = Paths.FreePort();
-            using (ServiceRun run = new ServiceRun())
-            using (Program pbx = Program.SipServer(sipPort))
+            using (StandInRun run = new StandInRun())
             {
-                string mailboxes = Path.Combine(run.Folder, "mailboxes.xml");
-                WriteMailboxes(mailboxes, false);
                 Directory.CreateDirectory(Path.Combine(run.Folder, "plugins"));
                 File.Copy(Path.Combine(Paths.Tests, "plugin", "TestPlugin.dll"), Path.Combine(run.Folder, "plugins", "TestPlugin.dll"));
                 string calls = Path.Combine(run.Folder, "plugins", "calls.log");
                 Func<string> log = () => File.Exists(calls) ? File.ReadAllText(calls) : "";
-                using (Program exchange = Program.Exchange(exchangePort, mailboxes))
-                {
-                    Prefs prefs = StandInPrefs(sipPort, exchangePort);
-                    run.WritePrefs(prefs);
-                    run.Start();
+                run.WritePrefs(run.Prefs);
+                run.Start();
 
-                    run.WaitForEvent(700, "RecordingPlugin");
-                    Paths.WaitUntil(() => log().Contains("UMUserUpdate Alice Archer LampOn=True"), 60, "UMUserUpdate in " + log());
-                    Assert.StartsWith("Starting\n", log());
-                    Assert.Contains("NewUMUserFound Frank Ford 1007@127.0.0.1", log());
+                run.WaitForEvent(700, "RecordingPlugin");
+                Paths.WaitUntil(() => log().Contains("UMUserUpdate Alice Archer LampOn=True"), 60, "UMUserUpdate in " + log());
+                Assert.StartsWith("Starting\n", log());
+                Assert.Contains("NewUMUserFound Frank Ford 1007@127.0.0.1", log());
 
-                    prefs.AdsPollTime = 2;
-                    run.WritePrefs(prefs);
-                    Paths.WaitUntil(() => log().Contains("PreferencesChanged AdsPollTime=2"), 30, "PreferencesChanged in " + log());
-                    run.Stop();
-                    Assert.EndsWith("Stopping\n", log());
-                }
+                run.Prefs.AdsPollTime = 2;
+                run.WritePrefs(run.Prefs);
+                Paths.WaitUntil(() => log().Contains("PreferencesChanged AdsPollTime=2"), 30, "PreferencesChanged in " + log());
+                run.Stop();
+                Assert.EndsWith("Stopping\n", log());
             }
-        }
-
-        static object Call(object o, string method, Type[] types, params object[] args)
-        {
-            MethodInfo m = o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, types, null);
-            return m.Invoke(o, args);
-        }
-
-        static void Set(object o, string field, object value)
-        {
-            o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).SetValue(o, value);
-        }
-
-        static object Get(object o, string field)
-        {
-            return o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
         /// <summary>
@@ -209,10 +196,10 @@ namespace ExchangeMWI.Tests
             prefs.sipServers.Add(new SipServer { HostName = "two", Priority = 2 });
             prefs.sipServers.Add(new SipServer { HostName = "one", Priority = 1 });
             prefs.sipServers.Add(new SipServer { HostName = "three", Priority = 3 });
-            Set(service, "prefs", prefs);
-            Set(service, "intLastSipPriorityUsed", 1);
+            Private.Set(service, "prefs", prefs);
+            Private.Set(service, "intLastSipPriorityUsed", 1);
             Assert.Equal(new[] { "two", "three", "one", "two" },
-                Enumerable.Range(0, 4).Select(i => ((SipServer)Call(service, "DetermineSipServer", Type.EmptyTypes)).HostName));
+                Enumerable.Range(0, 4).Select(i => ((SipServer)Private.Call(service, "DetermineSipServer", Type.EmptyTypes)).HostName));
 
             int sipPort = Paths.FreePort(), pbxPort = Paths.FreePort();
             string folder = Environment.CurrentDirectory;
@@ -222,14 +209,14 @@ namespace ExchangeMWI.Tests
                 prefs = new Prefs { CheckSipServerBeforeSending = true };
                 prefs.sipServers.Add(new SipServer { HostName = "127.0.0.1", PortNumber = sipPort, State = SipServerStates.Down });
                 prefs.specifiedPBXs.Add(new SpecifiedPBX { Extension = "1002", HostName = "127.0.0.1", PortNumber = pbxPort });
-                Set(service, "prefs", prefs);
+                Private.Set(service, "prefs", prefs);
                 UMUser alice = new UMUser { AdsPath = Alice, Name = "Alice Archer" };
                 alice.Numbers.Add("1001@127.0.0.1");
                 alice.Numbers.Add("1002@127.0.0.1");
                 try
                 {
                     Environment.CurrentDirectory = Paths.Tests;   // the service starts SipNotifier.exe from its folder
-                    Call(service, "SendNotifySipMessage", new[] { typeof(bool), typeof(UMUser) }, true, alice);
+                    Private.Call(service, "SendNotifySipMessage", new[] { typeof(bool), typeof(UMUser) }, true, alice);
                 }
                 finally
                 {
@@ -255,21 +242,21 @@ namespace ExchangeMWI.Tests
             RenroVia.ExchangeMWI service = new RenroVia.ExchangeMWI();
             int exchangePort = Paths.FreePort();
             Prefs prefs = StandInPrefs(Paths.FreePort(), exchangePort);
-            Set(service, "prefs", prefs);
-            Set(service, "CheckUMUserForVoiceMailTimer", new System.Threading.Timer(state => { }));
-            UMUsers users = (UMUsers)Get(service, "umUsers");
+            Private.Set(service, "prefs", prefs);
+            Private.Set(service, "CheckUMUserForVoiceMailTimer", new System.Threading.Timer(state => { }));
+            UMUsers users = Private.Field<UMUsers>(service, "umUsers");
             users.Add(new UMUser { AdsPath = Alice, Name = "Alice Archer", EMail = "alice@example.local" });
 
-            Call(service, "CheckUMUsers4VM", new[] { typeof(object) }, (object)null);
-            Assert.True((bool)Get(service, "bClientAccessServerDown"));
+            Private.Call(service, "CheckUMUsers4VM", new[] { typeof(object) }, (object)null);
+            Assert.True(Private.Field<bool>(service, "bClientAccessServerDown"));
             Assert.Contains(ServiceRun.EventLogEntries(eventLog), e => e.Key == 250 && e.Value.Contains("5 minutes"));
 
             string mailboxes = Path.Combine(eventLog, "mailboxes.xml");
             WriteMailboxes(mailboxes, true);
             using (Program exchange = Program.Exchange(exchangePort, mailboxes))
             {
-                Call(service, "CheckUMUsers4VM", new[] { typeof(object) }, (object)null);
-                Assert.False((bool)Get(service, "bClientAccessServerDown"));
+                Private.Call(service, "CheckUMUsers4VM", new[] { typeof(object) }, (object)null);
+                Assert.False(Private.Field<bool>(service, "bClientAccessServerDown"));
                 Assert.Contains(ServiceRun.EventLogEntries(eventLog), e => e.Key == 252);
             }
             Directory.Delete(eventLog, true);
