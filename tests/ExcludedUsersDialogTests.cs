@@ -6,15 +6,13 @@ using AdsLib;
 using ExchangeMWI_Configurations;
 using RenroVia;
 using Xunit;
+using static ExchangeMWI.Tests.AdsPaths;
 
 namespace ExchangeMWI.Tests
 {
     /// <summary>The Add Excluded Users dialog against the directory stand-in (needs an X display).</summary>
     public class ExcludedUsersDialogTests
     {
-        const string Alice = "ldap://127.0.0.1:3389/cn=Alice Archer,dc=example,dc=local";
-        const string Bob = "ldap://127.0.0.1:3389/cn=Bob Baker,dc=example,dc=local";
-
         static frmAddExcludedUser ShowDialog()
         {
             Prefs prefs = new Prefs { Domain = Paths.Ldap };

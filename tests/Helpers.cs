@@ -51,6 +51,14 @@ namespace ExchangeMWI.Tests
         }
     }
 
+    /// <summary>AdsPaths of the directory stand-in's users (stubs/ldap/directory.ldif).</summary>
+    static class AdsPaths
+    {
+        public const string Alice = "ldap://127.0.0.1:3389/cn=Alice Archer,dc=example,dc=local";
+        public const string Bob = "ldap://127.0.0.1:3389/cn=Bob Baker,dc=example,dc=local";
+        public const string Carol = "ldap://127.0.0.1:3389/cn=Carol Cole,dc=example,dc=local";
+    }
+
     /// <summary>Private members of the programs' classes, as their own code uses them.</summary>
     static class Private
     {

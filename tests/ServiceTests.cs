@@ -6,16 +6,13 @@ using System.Xml.Serialization;
 using AdsLib;
 using RenroVia;
 using Xunit;
+using static ExchangeMWI.Tests.AdsPaths;
 
 namespace ExchangeMWI.Tests
 {
     /// <summary>The service ExchangeMWI with the directory, Exchange and PBX stand-ins.</summary>
     public class ServiceTests
     {
-        const string Alice = "ldap://127.0.0.1:3389/cn=Alice Archer,dc=example,dc=local";
-        const string Bob = "ldap://127.0.0.1:3389/cn=Bob Baker,dc=example,dc=local";
-        const string Carol = "ldap://127.0.0.1:3389/cn=Carol Cole,dc=example,dc=local";
-
         static Prefs StandInPrefs(int sipPort, int exchangePort)
         {
             Prefs prefs = new Prefs();
