@@ -228,12 +228,22 @@ namespace ExchangeMWI.Tests
         }
 
         /// <summary>
-        /// Job 6: an unreachable Exchange server gives warning 250 and the slow pace; the next
-        /// check that gets an answer gives event 252 and the normal pace again.
+        /// Job 6: an unreachable Exchange server gives warning 250 and the five-minute pace, so no
+        /// second warning follows within seconds; the next check that gets an answer gives event
+        /// 252 and the normal pace again.
         /// </summary>
         [Fact]
         public void ServiceWaitsForAnUnreachableExchangeServer()
         {
+            using (ServiceRun run = new ServiceRun())
+            {
+                run.WritePrefs(StandInPrefs(Paths.FreePort(), Paths.FreePort()));
+                run.Start();
+                run.WaitForEvent(250, "5 minutes");
+                System.Threading.Thread.Sleep(5000);
+                Assert.Equal(1, run.Events().Count(e => e.Key == 250));
+            }
+
             string eventLog = Path.Combine(Path.GetTempPath(), "exchangemwi-events-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + eventLog);
             RenroVia.ExchangeMWI service = new RenroVia.ExchangeMWI();

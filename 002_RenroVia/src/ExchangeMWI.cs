@@ -321,7 +321,7 @@ namespace RenroVia
             {
                 eventLog1.WriteEntry(wex.Message + ' ' + "Check the client access server and IIS running on " + prefs.ExchangeServer + ". Setting thread CheckUMUserForVoiceMailTimer from 10 seconds to 5 minutes. Once the connection is restored these warning will stop and the thread will be restored to check voicemail every 10 seconds.", EventLogEntryType.Warning, 250);
                 bClientAccessServerDown = true;
-                CheckUMUserForVoiceMailTimer.Change(0, 300000);
+                CheckUMUserForVoiceMailTimer.Change(300000, 300000);
             }
             catch (System.Exception ex)
             {
