@@ -40,7 +40,8 @@ namespace ExchangeMWI.Tests
 
         /// <summary>
         /// The NOTIFY as it reaches the server: lamp on and off, its Content-Length counting the
-        /// body lines, and the extension widened to ext@server unless it holds the server already.
+        /// body after the blank line, and the extension widened to ext@server unless it holds the
+        /// server already.
         /// </summary>
         [Fact]
         public void SipNotifierBuildsTheMessageSummaryNotify()
@@ -49,15 +50,13 @@ namespace ExchangeMWI.Tests
             Assert.StartsWith("NOTIFY sip:1001@127.0.0.1:", on);
             Assert.Contains("Event: message-summary", on);
             string onBody = "Messages-Waiting: Yes" + Environment.NewLine + "Voicemail: 1/1";
-            Assert.EndsWith(onBody, on);
-            Assert.Contains("Content-Length:" + onBody.Length + Environment.NewLine, on);
+            Assert.EndsWith("Content-Length:" + onBody.Length + Environment.NewLine + Environment.NewLine + onBody, on);
 
             string off = Notify("1002@pbx.example.local False True");
             Assert.StartsWith("NOTIFY sip:1002@pbx.example.local:", off);
             Assert.Contains("To:<sip:1002@pbx.example.local>", off);
             string offBody = "Messages-Waiting: No" + Environment.NewLine + "Voicemail: 0/1";
-            Assert.EndsWith(offBody, off);
-            Assert.Contains("Content-Length:" + offBody.Length + Environment.NewLine, off);
+            Assert.EndsWith("Content-Length:" + offBody.Length + Environment.NewLine + Environment.NewLine + offBody, off);
         }
 
         /// <summary>Runs SipNotifier against a listener that answers 200 OK; returns what it sent.</summary>
@@ -78,7 +77,7 @@ namespace ExchangeMWI.Tests
             }
         }
 
-        private static string Read(TcpClient client, string until)
+        internal static string Read(TcpClient client, string until)
         {
             StringBuilder text = new StringBuilder();
             byte[] buffer = new byte[4096];

@@ -64,9 +64,11 @@ namespace ExchangeMWI_Configurations
 
         private void FindUsersByDisplayName()
         {
+            DirectorySearcher dssearch = null;
+            SearchResultCollection results = null;
             try
             {
-                DirectorySearcher dssearch = new DirectorySearcher(new DirectoryEntry("LDAP://" + prefs.Domain));
+                dssearch = new DirectorySearcher(new DirectoryEntry("LDAP://" + prefs.Domain));
 
                 dssearch.SearchScope = SearchScope.Subtree;
                 // This filter tests different msExchUMEnabledFlags values from the last-name
@@ -77,7 +79,7 @@ namespace ExchangeMWI_Configurations
                 dssearch.PropertiesToLoad.Add("proxyAddresses");
                 dssearch.PropertiesToLoad.Add("mail");
 
-                SearchResultCollection results = dssearch.FindAll();
+                results = dssearch.FindAll();
 
                 lblResults.Text = "User results: " + results.Count;
 
@@ -147,23 +149,24 @@ namespace ExchangeMWI_Configurations
                     rpcNode.Text = displayName;
                     tvUserResults.Nodes.Add(rpcNode);
                 }
-
-                // The results and the searcher are released here only when no exception is thrown.
-                results.Dispose();
-                dssearch.Dispose();
-
-
             }
             catch (Exception ex)
             {                MessageBox.Show(ex.Message);            }
+            finally
+            {
+                if (results != null) results.Dispose();
+                if (dssearch != null) dssearch.Dispose();
+            }
 
         }
 
         private void FindUsersByName()
         {
+            DirectorySearcher dssearch = null;
+            SearchResultCollection results = null;
             try
             {
-                DirectorySearcher dssearch = new DirectorySearcher(new DirectoryEntry("LDAP://" + prefs.Domain));
+                dssearch = new DirectorySearcher(new DirectoryEntry("LDAP://" + prefs.Domain));
 
                 dssearch.SearchScope = SearchScope.Subtree;
                 // The trailing "*" is appended after escaping, so the search is a prefix match on
@@ -175,7 +178,7 @@ namespace ExchangeMWI_Configurations
                 dssearch.PropertiesToLoad.Add("proxyAddresses");
                 dssearch.PropertiesToLoad.Add("mail");
 
-                SearchResultCollection results = dssearch.FindAll();
+                results = dssearch.FindAll();
 
                 lblResults.Text = "User results: " + results.Count;
 
@@ -236,14 +239,14 @@ namespace ExchangeMWI_Configurations
                     rpcNode.Text = displayName;
                     tvUserResults.Nodes.Add(rpcNode);
                 }
-
-                results.Dispose();
-                dssearch.Dispose();
-
-
             }
             catch (Exception ex)
             { MessageBox.Show(ex.Message); }
+            finally
+            {
+                if (results != null) results.Dispose();
+                if (dssearch != null) dssearch.Dispose();
+            }
         }
 
         /// <summary>

@@ -63,16 +63,16 @@ namespace RenroVia
 
                 if (!loadPrefSuccessful)
                 {
-                    //if we can not create Pref.xml then log an error
+                    //if we can not create Pref.xml then log an error, stop the service and exit
                     eventLog1.WriteEntry("Error creating preferences", EventLogEntryType.Error, 100);
                 }
                 else
                 {
                     //if we created Prefs.xml the send an advisory message, stop the service and exit
                     eventLog1.WriteEntry("The service was stopped because no setting where found.", EventLogEntryType.Error, 101);
-                    this.Stop();
-                    return;
                 }
+                this.Stop();
+                return;
             }
 
             //Set variable intLastSipPriorityUsed to the priority value of the highest priority sip server)
@@ -344,7 +344,7 @@ namespace RenroVia
         /// <param name="stateInfo"></param>
         private void CheckUMUsers4VM(object stateInfo)
         {
-            intCheckUMUsers4VmThreads++;
+            System.Threading.Interlocked.Increment(ref intCheckUMUsers4VmThreads);
             try
             {
                 if (bClientAccessServerDown)
@@ -370,7 +370,7 @@ namespace RenroVia
                         isForwardLoop = true;
 
                         //we are doing a backward loop
-                        for (int i = x; i > 0; i--)
+                        for (int i = x; i >= 0; i--)
                         {
                             if (!bCheckForUMuserIsRunning && intCheckUMUsers4VmThreads != MAXCheckUMUsers4VMThreads && !bClientAccessServerDown)
                             {
@@ -416,7 +416,7 @@ namespace RenroVia
             }
             finally
             {
-                intCheckUMUsers4VmThreads--;
+                System.Threading.Interlocked.Decrement(ref intCheckUMUsers4VmThreads);
 
             }
         }
@@ -448,6 +448,7 @@ namespace RenroVia
 
                 Stream newStream = wrSoap.GetRequestStream();
                 newStream.Write(b3, 0, b3.Length);
+                newStream.Close();
 
                 WebResponse wrs = wrSoap.GetResponse();
                 wrs.Close();
@@ -558,11 +559,11 @@ namespace RenroVia
         {
             bool UserIsUMUser = true;
             bCheckForUMuserIsRunning = true;
+            DirectorySearcher dsLDAP = null;
+            SearchResultCollection src = null;
 
             try
             {
-                DirectorySearcher dsLDAP;
-
                 dsLDAP = new System.DirectoryServices.DirectorySearcher(new DirectoryEntry("LDAP://" + prefs.Domain));
                 if (DEMO) { dsLDAP.SizeLimit = 5; }
 
@@ -584,7 +585,7 @@ namespace RenroVia
                 dsLDAP.PropertiesToLoad.Add("proxyAddresses");
                 dsLDAP.PropertiesToLoad.Add("mail");
 
-                SearchResultCollection src = dsLDAP.FindAll();
+                src = dsLDAP.FindAll();
 
                 string strName = "";
                 DirectoryNumbers dn = new DirectoryNumbers();
@@ -593,6 +594,7 @@ namespace RenroVia
 
                 foreach (SearchResult dsr in src)
                 {
+                    UserIsUMUser = true;
                     ResultPropertyCollection rpc = dsr.Properties;
 
                     foreach (System.Collections.DictionaryEntry de in rpc)
@@ -656,9 +658,6 @@ namespace RenroVia
                         EventLogEntryType.Warning, 206);
                     }
                 }
-
-                src.Dispose();
-                dsLDAP.Dispose();
             }
             catch (System.Exception ex)
             {
@@ -669,6 +668,8 @@ namespace RenroVia
             }
             finally
             {
+                if (src != null) src.Dispose();
+                if (dsLDAP != null) dsLDAP.Dispose();
                 CalcMAXThreads(); //call to calc numbers of threads for checking UM users
 
                 if (DEMO)
@@ -847,6 +848,7 @@ namespace RenroVia
                         if (prefs.CheckSipServerBeforeSending)
                         {
                             //only try this a 1000 times
+                            retry = true;
                             int t = 0;
                             while (retry)
                             {

@@ -106,8 +106,9 @@ namespace SipNotifier
 
                }
             }
-            catch
+            catch (Exception e)
             {
+                Console.WriteLine(e.Message);
             }
         }
 
@@ -172,17 +173,25 @@ namespace SipNotifier
         /// </summary>
         private void BeginWriteCallback(IAsyncResult ar)
         {
-            _netStream.EndWrite(ar);
-            byte[] msgBytes = (byte[])ar.AsyncState;
+            try
+            {
+                _netStream.EndWrite(ar);
+                byte[] msgBytes = (byte[])ar.AsyncState;
 
-            Console.WriteLine("Sending: " + Environment.NewLine + Encoding.ASCII.GetString(msgBytes, 0, msgBytes.Length));
+                Console.WriteLine("Sending: " + Environment.NewLine + Encoding.ASCII.GetString(msgBytes, 0, msgBytes.Length));
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+            }
 
             _manualEvent.Set();
         }
 
         /// <summary>
-        /// Prints the bytes of the finished read, then starts another read so later data can still
-        /// arrive; the event is set regardless so the caller is not held.
+        /// Prints the bytes of the finished read, then, unless the server closed the connection,
+        /// starts another read so later data can still arrive; the event is set regardless so the
+        /// caller is not held.
         /// </summary>
         private void BeginReadCallback(IAsyncResult ar)
         {
@@ -194,13 +203,13 @@ namespace SipNotifier
                 Console.WriteLine("Attempting to read data from server" + Environment.NewLine);            
 
                 // Check for NetworkStream.CanRead
-                if (_netStream.CanRead)
+                if (_netStream.CanRead && length > 0)
                 {
-                    // Attempt Retrieve
-                    _netStream.BeginRead(_Readbuffer, 0, _Readbuffer.Length, new AsyncCallback(BeginReadCallback), this);
                     // Uses length from EndRead, so only the bytes of the completed read are
-                    // printed.
+                    // printed, before the next read fills the buffer again.
                     Console.WriteLine(Encoding.ASCII.GetString(_Readbuffer, 0, length));
+                    // Attempt Retrieve
+                    _netStream.BeginRead(_Readbuffer, 0, _Readbuffer.Length, new AsyncCallback(BeginReadCallback), _Readbuffer);
                 }
                 // Set the event, so the thread may wake up.
                 _manualEvent.Set();
@@ -282,9 +291,9 @@ namespace SipNotifier
 
                 // Body length is counted in characters of both body lines; the NewLine inside cMsg
                 // counts, e.g. "Messages-Waiting: Yes\r\n" (23) plus "Voicemail: 1/1" (14) gives
-                // 37 on Windows. The three NewLines end the last header and leave a blank line
+                // 37 on Windows. The two NewLines end the last header and leave a blank line
                 // before the body.
-                cont_len = "Content-Length:" + (cMsg.Length + eMsg.Length).ToString() + Environment.NewLine + Environment.NewLine + Environment.NewLine;
+                cont_len = "Content-Length:" + (cMsg.Length + eMsg.Length).ToString() + Environment.NewLine + Environment.NewLine;
                 
                 string msg = Notification + via + to + from + contact + call_id + cseq +
                     useragent + event_type + cont_type + cont_len + cMsg + eMsg;

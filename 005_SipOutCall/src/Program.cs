@@ -59,8 +59,10 @@ namespace SipOutCall
                  
                 }
             }
-            catch
+            catch (Exception e)
             {
+                Console.WriteLine(e.Message);
+                Environment.ExitCode = 1;
             }
 
         }

@@ -116,8 +116,9 @@ namespace SipOutCall
                 }
 
             }
-            catch
+            catch (Exception e)
             {
+                Console.WriteLine(e.Message);
             }
         }
 
@@ -129,7 +130,8 @@ namespace SipOutCall
                 // it.
                 noDataMoving = true;
                 // A new timer is created per send, so the INVITE and the CANCEL each start their
-                // own 5 s watch.
+                // own 5 s watch; the earlier send's timer is disposed.
+                if (connectionTimer != null) connectionTimer.Dispose();
                 connectionTimer = new System.Threading.Timer(CheckConnectionTimer, null, 5000, 1000);
                 if (_netStream != null)
                 {
@@ -167,10 +169,16 @@ namespace SipOutCall
 
         private void BeginWriteCallback(IAsyncResult ar)
         {
+            try
+            {
                 _netStream.EndWrite(ar);
                 byte[] msgBytes = (byte[])ar.AsyncState;
                 Console.WriteLine("Sending: " + Environment.NewLine + Encoding.ASCII.GetString(msgBytes, 0, msgBytes.Length));
-            
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine(e.Message);
+            }
             _manualEvent.Set();
         }
 

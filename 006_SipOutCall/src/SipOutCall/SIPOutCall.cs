@@ -53,10 +53,13 @@ namespace SipOutCall
 
         private bool _secondTry = false;
 
+        private string _randomCallerID = "";
+
 
         public SipOutCall()
         {
-
+            // The numeric part of the Call-ID, so that each call has its own.
+            _randomCallerID = new Random().Next().ToString();
         }
 
         /// <summary>
@@ -145,9 +148,9 @@ namespace SipOutCall
                     _netStream.Close();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // ignored
+                NewMessage(ex.Message);
             }
         }
 
@@ -162,7 +165,8 @@ namespace SipOutCall
                 //Reset timer all 1 second and start checks after 5 seconds.
                 noDataMoving = true;
                 // First check after 5 seconds, then every second. Every call creates a new timer,
-                // so a CANCEL adds a second one.
+                // so a CANCEL replaces the INVITE's, which is disposed.
+                if (connectionTimer != null) connectionTimer.Dispose();
                 connectionTimer = new System.Threading.Timer(CheckConnectionTimer, null, 5000, 1000);
 
                 if (_netStream != null)
@@ -202,9 +206,16 @@ namespace SipOutCall
 
         private void BeginWriteCallback(IAsyncResult ar)
         {
-            _netStream.EndWrite(ar);
+            try
+            {
+                _netStream.EndWrite(ar);
 
-            byte[] bytesSent = (byte[])ar.AsyncState;
+                byte[] bytesSent = (byte[])ar.AsyncState;
+            }
+            catch (Exception ex)
+            {
+                NewMessage(ex.Message);
+            }
 
             _manualEvent.Set();
         }
@@ -242,15 +253,15 @@ namespace SipOutCall
                     }
 
                     // These checks are not exclusive. One buffer holding several replies can
-                    // trigger more than one of them.
+                    // trigger more than one of them, but a reply to the CANCEL closes down once,
+                    // even when it is a 400 Bad Request.
                     if (series.Contains("CSeq: 1 CANCEL"))
                     {
                         NewMessage("Starting to close down");
                         this.Client.Disconnect(false);
                         OkToClose();
                     }
-
-                    if (series.Contains("400 Bad Request"))
+                    else if (series.Contains("400 Bad Request"))
                     {
                         NewMessage("Bad Request");
                         this.Client.Disconnect(false);
@@ -292,9 +303,8 @@ namespace SipOutCall
                 string toHeader = string.Format("To:<sip:{0}>" + Environment.NewLine, _toSipAddress);
                 string fromHeader = string.Format("From:<sip:{0}>" + Environment.NewLine, _fromSipAddress);
                 string contactHeader = string.Format("Contact:<sip:{0}>" + Environment.NewLine, _SIPServer);
-                // The Call-ID is the From address. Every call from the same address therefore uses
-                // the same Call-ID.
-                string CallIdHeader = string.Format("Call-ID:{0}" + Environment.NewLine, _fromSipAddress);
+                // The Call-ID is this call's random number followed by the From address.
+                string CallIdHeader = string.Format("Call-ID:{0}" + Environment.NewLine, _randomCallerID + _fromSipAddress);
                 string Sequence = "CSeq: 1 INVITE" + Environment.NewLine;
                 string UserAgent = "User-Agent: ExchangeMWI" + Environment.NewLine;
                 string contentTypeHeader = "Content-Type: application/sdp" + Environment.NewLine;
@@ -342,8 +352,8 @@ namespace SipOutCall
                 string fromHeader = string.Format("From:<sip:{0}>" + Environment.NewLine, _fromSipAddress);
                 string forwarding = "Max-Forwards: 70" + Environment.NewLine;
                 // A CANCEL is matched to its INVITE by Call-ID and CSeq number. Both must stay
-                // identical to the INVITE's, which are 1 and the From address.
-                string CallIdHeader = string.Format("Call-ID:{0}" + Environment.NewLine, _fromSipAddress);
+                // identical to the INVITE's.
+                string CallIdHeader = string.Format("Call-ID:{0}" + Environment.NewLine, _randomCallerID + _fromSipAddress);
                 string Sequence = "CSeq: 1 CANCEL" + Environment.NewLine;
                 string UserAgent = "User-Agent: ExchangeMWI" + Environment.NewLine;
                 string ContentLengthHeader = "Content-Length: 0" + Environment.NewLine + Environment.NewLine + Environment.NewLine;
