@@ -55,7 +55,7 @@ namespace SipNotifier
                 
                 // The object is created only for its side effect; its constructor does all the
                 // work.
-                SipNotifier sipNotifer = new SipNotifier(args[0].Trim(), args[1].Trim(), args[2].Trim(), _Mwi, _SipServerIncludedWithExt);
+                new SipNotifier(args[0].Trim(), args[1].Trim(), args[2].Trim(), _Mwi, _SipServerIncludedWithExt);
             }
         }
 

@@ -60,7 +60,7 @@ namespace SipNotifier
             Console.WriteLine("Attempting to connect to: " + hostname);
             // The socket itself is passed as state so the callback can finish the connect on the
             // same socket.
-            base.Client.BeginConnect(hostname, port, new AsyncCallback(ConnectionCallback), (Socket)Client);
+            base.Client.BeginConnect(hostname, port, new AsyncCallback(ConnectionCallback), Client);
             // The return value is ignored, so a timeout falls through to the Connected check
             // rather than failing here.
             _manualEvent.WaitOne(5000, true); // Pause thread for up to 5 seconds
@@ -198,7 +198,6 @@ namespace SipNotifier
             try
             {
                 int length = _netStream.EndRead(ar);
-                byte[] readBytes = (byte[])ar.AsyncState;
 
                 Console.WriteLine("Attempting to read data from server" + Environment.NewLine);            
 
@@ -273,30 +272,30 @@ namespace SipNotifier
                 
                 cont_type = "Content-Type: application/simple-message-summary" + Environment.NewLine;
                 
-                string cMsg;
-                string eMsg;
+                string waitingMsg;
+                string voicemailMsg;
               
                 // Check if MWI is ON
                 if (_MwiOn == true)
                 {
-                    cMsg = "Messages-Waiting: Yes" + Environment.NewLine;
+                    waitingMsg = "Messages-Waiting: Yes" + Environment.NewLine;
                     // Counts are fixed to one message: 1/1 when on, 0/1 when off.
-                    eMsg = "Voicemail: 1/1";
+                    voicemailMsg = "Voicemail: 1/1";
                 }
                 else
                 {
-                    cMsg = "Messages-Waiting: No" + Environment.NewLine;
-                    eMsg = "Voicemail: 0/1";
+                    waitingMsg = "Messages-Waiting: No" + Environment.NewLine;
+                    voicemailMsg = "Voicemail: 0/1";
                 }
 
-                // Body length is counted in characters of both body lines; the NewLine inside cMsg
-                // counts, e.g. "Messages-Waiting: Yes\r\n" (23) plus "Voicemail: 1/1" (14) gives
-                // 37 on Windows. The two NewLines end the last header and leave a blank line
-                // before the body.
-                cont_len = "Content-Length:" + (cMsg.Length + eMsg.Length).ToString() + Environment.NewLine + Environment.NewLine;
+                // Body length is counted in characters of both body lines; the NewLine inside
+                // waitingMsg counts, e.g. "Messages-Waiting: Yes\r\n" (23) plus "Voicemail: 1/1"
+                // (14) gives 37 on Windows. The two NewLines end the last header and leave a blank
+                // line before the body.
+                cont_len = "Content-Length:" + (waitingMsg.Length + voicemailMsg.Length).ToString() + Environment.NewLine + Environment.NewLine;
                 
                 string msg = Notification + via + to + from + contact + call_id + cseq +
-                    useragent + event_type + cont_type + cont_len + cMsg + eMsg;
+                    useragent + event_type + cont_type + cont_len + waitingMsg + voicemailMsg;
                 
                 // Convert message to byte
                 byte[] msgBytes = Encoding.ASCII.GetBytes(msg);
