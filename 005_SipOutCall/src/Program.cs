@@ -9,7 +9,7 @@ namespace SipOutCall
     /// </summary>
     class Program
     {
-        static bool oktoClose = false;
+        static bool okToClose = false;
         private static string _sipServer;
         private static string _Port;
         private static string _to;
@@ -42,16 +42,16 @@ namespace SipOutCall
                     sipOutCall.NotReceivingData += new SipOutCall.NotReceivingDataEventHandler(sipOutCall_NotReceivingData);
 
                     System.Threading.Thread.Sleep(random.Next(7000));
-                    sipOutCall.Connect(args[0].Trim(), args[1].Trim(), args[2].Trim(), args[3].Trim(), false);
+                    sipOutCall.Connect(_sipServer, _Port, _to, _from, false);
 
                     // Polls every 100 ms until OkToClose fires; after 2 minutes from start the
                     // loop ends regardless, so the process never hangs.
-                    while (!Program.oktoClose)
+                    while (!Program.okToClose)
                     {
                         System.Threading.Thread.Sleep(100);
                         if ((DateTime.Now - dtime).TotalMinutes >= 2)
                         {
-                            oktoClose = true;
+                            okToClose = true;
                             Console.WriteLine("Force oktoclose application..");
                         }
                     }
@@ -94,7 +94,7 @@ namespace SipOutCall
         }
         static void sipOutCall_OkToClose()
         {
-            oktoClose = true;
+            okToClose = true;
         }
 
 

@@ -187,7 +187,6 @@ namespace SipOutCall
             try
             {
                 int bytesRead = _netStream.EndRead(ar);
-                Byte[] msgBytes = (byte[])ar.AsyncState;
 
                 Console.WriteLine("Attempting to read data from server" + Environment.NewLine);
                 // Any completed read, even an empty one, counts as traffic and stops the retry
@@ -297,7 +296,7 @@ namespace SipOutCall
                 
                 // Request-URI, Via, To, From and Call-ID must match the INVITE so the server pairs
                 // this CANCEL with it.
-                string invite = string.Format("CANCEL sip:{0}:{1} SIP/2.0" + Environment.NewLine,  _toSipAddress, _ServerPort);
+                string cancel = string.Format("CANCEL sip:{0}:{1} SIP/2.0" + Environment.NewLine,  _toSipAddress, _ServerPort);
                 string via = string.Format("Via: SIP/2.0/TCP {0}:{1}" + Environment.NewLine, _SIPServer, _ServerPort);
                 string to = string.Format("To:<sip:{0}>" + Environment.NewLine, _toSipAddress);
                 string from = string.Format("From:<sip:{0}>" + Environment.NewLine, _fromSipAddress);
@@ -307,7 +306,7 @@ namespace SipOutCall
                 string userAgent = "User-Agent: ExchangeMWI" + Environment.NewLine;
                 string ContentLength = "Content-Length: 0" + Environment.NewLine + Environment.NewLine + Environment.NewLine;
 
-                string Command = invite + via + to + from + MaxForwards + callID + cSeq + userAgent + ContentLength;
+                string Command = cancel + via + to + from + MaxForwards + callID + cSeq + userAgent + ContentLength;
                 byte[] msgBytes = Encoding.ASCII.GetBytes(Command);
                 sendASync(msgBytes);
                 
