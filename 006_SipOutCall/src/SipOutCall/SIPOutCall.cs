@@ -209,8 +209,6 @@ namespace SipOutCall
             try
             {
                 _netStream.EndWrite(ar);
-
-                byte[] bytesSent = (byte[])ar.AsyncState;
             }
             catch (Exception ex)
             {
@@ -226,8 +224,6 @@ namespace SipOutCall
             {
                 int bytesRead = _netStream.EndRead(ar);
 
-                byte[] bytesRecieved = (byte[])ar.AsyncState;
-
                 NewMessage("Attempting to read data from server" + Environment.NewLine);
 
                 // Any completed read counts as traffic, so the timer stops raising
@@ -236,16 +232,16 @@ namespace SipOutCall
 
                 if (_netStream.CanRead)
                 {
-                    string series = System.Text.Encoding.ASCII.GetString(_Readbuffer, 0, bytesRead);
+                    string reply = System.Text.Encoding.ASCII.GetString(_Readbuffer, 0, bytesRead);
 
                     // The CANCEL is sent from this callback thread, and it starts its own write,
                     // read and wait.
-                    if (series.Contains("Ringing"))
+                    if (reply.Contains("Ringing"))
                     {
                         NewMessage("Ringing");
                         sendCancel();
                     }
-                    else if (series.Contains("Trying"))
+                    else if (reply.Contains("Trying"))
                     {
                        // A provisional "Trying" reply is followed by more replies, so another read
                        // is chained on the same buffer.
@@ -255,13 +251,13 @@ namespace SipOutCall
                     // These checks are not exclusive. One buffer holding several replies can
                     // trigger more than one of them, but a reply to the CANCEL closes down once,
                     // even when it is a 400 Bad Request.
-                    if (series.Contains("CSeq: 1 CANCEL"))
+                    if (reply.Contains("CSeq: 1 CANCEL"))
                     {
                         NewMessage("Starting to close down");
                         this.Client.Disconnect(false);
                         OkToClose();
                     }
-                    else if (series.Contains("400 Bad Request"))
+                    else if (reply.Contains("400 Bad Request"))
                     {
                         NewMessage("Bad Request");
                         this.Client.Disconnect(false);
@@ -270,7 +266,7 @@ namespace SipOutCall
 
                     // EndRead returns 0 when the server has closed the connection, so the decoded
                     // text is empty.
-                    if (series.Length == 0)
+                    if (reply.Length == 0)
                     {
                         NewMessage("Closing connection, server return no data to process");
                         OkToClose();
@@ -298,7 +294,7 @@ namespace SipOutCall
             {
                 // The request line carries the server port, for example "INVITE sip:user@host:5060
                 // SIP/2.0".
-                string dummy = string.Format("INVITE sip:{0}:{1} SIP/2.0" + Environment.NewLine, _toSipAddress, _ServerPort);
+                string requestLine = string.Format("INVITE sip:{0}:{1} SIP/2.0" + Environment.NewLine, _toSipAddress, _ServerPort);
                 string viaHeader = string.Format("Via: SIP/2.0/TCP {0}:{1}" + Environment.NewLine, _SIPServer, _ServerPort);
                 string toHeader = string.Format("To:<sip:{0}>" + Environment.NewLine, _toSipAddress);
                 string fromHeader = string.Format("From:<sip:{0}>" + Environment.NewLine, _fromSipAddress);
@@ -313,7 +309,7 @@ namespace SipOutCall
                 string ContentLengthHeader = "Content-Length: 0" + Environment.NewLine + Environment.NewLine + Environment.NewLine;
 
                 string msg =
-                    dummy +
+                    requestLine +
                     viaHeader +
                     toHeader +
                     fromHeader +
@@ -346,7 +342,7 @@ namespace SipOutCall
         {
             try
             {
-                string dummy = string.Format("CANCEL sip:{0}:{1} SIP/2.0" + Environment.NewLine, _toSipAddress, _ServerPort);
+                string requestLine = string.Format("CANCEL sip:{0}:{1} SIP/2.0" + Environment.NewLine, _toSipAddress, _ServerPort);
                 string viaHeader = string.Format("Via: SIP/2.0/TCP {0}:{1}" + Environment.NewLine, _SIPServer, _ServerPort);
                 string toHeader = string.Format("To:<sip:{0}>" + Environment.NewLine, _toSipAddress);
                 string fromHeader = string.Format("From:<sip:{0}>" + Environment.NewLine, _fromSipAddress);
@@ -359,7 +355,7 @@ namespace SipOutCall
                 string ContentLengthHeader = "Content-Length: 0" + Environment.NewLine + Environment.NewLine + Environment.NewLine;
 
                 string msg =
-                    dummy +
+                    requestLine +
                     viaHeader +
                     toHeader +
                     fromHeader +
