@@ -119,10 +119,10 @@ namespace ExchangeMWI_Configurations
                                     // previous userEmail value is shown again.
                                     if (v.StartsWith("SMTP"))
                                     {
-                                        string[] foo = v.Split(':');
-                                        if (foo.Length == 2)
+                                        string[] addressParts = v.Split(':');
+                                        if (addressParts.Length == 2)
                                         {
-                                            userEmail = foo[1];
+                                            userEmail = addressParts[1];
                                         }
 
                                         rpcNode.Nodes.Add("Primary email: " + userEmail);
@@ -151,7 +151,7 @@ namespace ExchangeMWI_Configurations
                 }
             }
             catch (Exception ex)
-            {                MessageBox.Show(ex.Message);            }
+            { MessageBox.Show(ex.Message); }
             finally
             {
                 if (results != null) results.Dispose();
@@ -211,10 +211,10 @@ namespace ExchangeMWI_Configurations
                                     rpcNode.Nodes.Add(v);
                                     if (v.StartsWith("SMTP"))
                                     {
-                                        string[] foo = v.Split(':');
-                                        if (foo.Length == 2)
+                                        string[] addressParts = v.Split(':');
+                                        if (addressParts.Length == 2)
                                         {
-                                            userEmail = foo[1];
+                                            userEmail = addressParts[1];
                                         }
 
                                         rpcNode.Nodes.Add("Primary email: " + userEmail);
@@ -293,10 +293,9 @@ namespace ExchangeMWI_Configurations
             {
                 if (!CheckForDup(tvUserResults.SelectedNode))
                 {
-                    TreeNode theNode = new TreeNode();
                     // Clone copies the whole subtree, so the addresses and adspath lines move with
-                    // the user. The node created on the previous line is discarded.
-                    theNode = (TreeNode)tvUserResults.SelectedNode.Clone(); ;
+                    // the user.
+                    TreeNode theNode = (TreeNode)tvUserResults.SelectedNode.Clone();
 
                     tvExcludeUsers.Nodes.Add(theNode);
                 }
