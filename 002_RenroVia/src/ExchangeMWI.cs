@@ -124,14 +124,11 @@ namespace RenroVia
         /// <returns>Converted minutes to miliscound</returns>
         private int CalcAdsPollTime()
         {
-            unchecked
-            {
-                //covert time in preferences from minutes to miliseconds
-                if(prefs.AdsPollTime == 1)
-                    return 60000;
-                else
-                    return prefs.AdsPollTime * 60000;
-            }
+            //covert time in preferences from minutes to miliseconds
+            if(prefs.AdsPollTime == 1)
+                return 60000;
+            else
+                return prefs.AdsPollTime * 60000;
         }
 
         /// <summary>
@@ -147,169 +144,165 @@ namespace RenroVia
 
             try
             {
-                unchecked
+                //create User credentials
+                NetworkCredential nc = new
+                NetworkCredential(prefs.User, prefs.Password, prefs.Domain);
+                esb.AllowAutoRedirect = true;
+
+                //is https needed
+                if (prefs.Secure) { httpOrhttps = "https://"; }
+
+                //setup URL
+                esb.Url = httpOrhttps + prefs.ExchangeServer + "/ews/exchange.asmx";
+                esb.Credentials = nc;
+                esb.ExchangeImpersonation = new ExchangeWebServices.ExchangeImpersonationType();
+
+                //estabilsh a connection with Exchange Server
+                esb.ExchangeImpersonation.ConnectingSID = new ExchangeWebServices.ConnectingSIDType();
+                esb.ExchangeImpersonation.ConnectingSID.PrimarySmtpAddress = u.EMail;
+
+                //Create FindItem request
+                ExchangeWebServices.FindItemType request = new ExchangeWebServices.FindItemType();
+                // Default behavior is to only search files. Deep traveral also searches subfolders.
+                request.Traversal = ExchangeWebServices.ItemQueryTraversalType.Shallow;
+
+                // Request properties defined in the folders. Default returns only itemId and changeKey
+                request.ItemShape = new ExchangeWebServices.ItemResponseShapeType();
+                request.ItemShape.BaseShape = ExchangeWebServices.DefaultShapeNamesType.AllProperties;
+
+                // Define the properties returned in the FindItem response
+                ExchangeWebServices.PathToExtendedFieldType voiceMsgBytes = new ExchangeWebServices.PathToExtendedFieldType();
+
+                // Define outlook Voice Message
+                voiceMsgBytes.PropertyTag = "0x0FFF";
+                voiceMsgBytes.PropertyType = ExchangeWebServices.MapiPropertyTypeType.Binary;
+
+                request.ItemShape.AdditionalProperties = new ExchangeWebServices.BasePathToElementType[] { voiceMsgBytes }; // append the path to the AdditionalProperties array
+
+
+                // We only want to search in our Voicemail Folder in the user inbox
+                request.ParentFolderIds = new ExchangeWebServices.DistinguishedFolderIdType[1];
+                request.ParentFolderIds[0] = new ExchangeWebServices.DistinguishedFolderIdType();
+                request.ParentFolderIds[0].Id = ExchangeWebServices.DistinguishedFolderIdNameType.voicemail; // specify which folder to search
+
+                // Build the restriction
+                ExchangeWebServices.RestrictionType restriction = new ExchangeWebServices.RestrictionType();
+                ExchangeWebServices.IsEqualToType isEqualRestriction = new ExchangeWebServices.IsEqualToType();
+
+                ExchangeWebServices.PathToUnindexedFieldType readStatus = new ExchangeWebServices.PathToUnindexedFieldType();
+                readStatus.FieldURI = ExchangeWebServices.UnindexedFieldURIType.messageIsRead;
+
+                ExchangeWebServices.FieldURIOrConstantType compareValue = new ExchangeWebServices.FieldURIOrConstantType();
+                ExchangeWebServices.ConstantValueType unreadConstant = new ExchangeWebServices.ConstantValueType();
+                unreadConstant.Value = "0"; // message IsRead is false
+
+                compareValue.Item = unreadConstant;
+                isEqualRestriction.Item = readStatus;
+                isEqualRestriction.FieldURIOrConstant = compareValue; // where messageIsRead = false
+
+                restriction.Item = isEqualRestriction;
+                request.Restriction = restriction;
+
+                // add the FindItemRequest
+                ExchangeWebServices.FindItemResponseType response = esb.FindItem(request);
+                ExchangeWebServices.FindItemResponseMessageType responseMessage = (ExchangeWebServices.FindItemResponseMessageType)response.ResponseMessages.Items[0];
+
+                //if the “ErrorFolderNotFound” response code is returned
+                //it is likly the user does not have a mailbox on the exchange server we are trying to connect to.
+                if (responseMessage.ResponseCode == ExchangeWebServices.ResponseCodeType.ErrorFolderNotFound)
                 {
-                    //create User credentials
-                    NetworkCredential nc = new
-                    NetworkCredential(prefs.User, prefs.Password, prefs.Domain);
-                    esb.AllowAutoRedirect = true;
+                    //search inbox for for voicemail
+                    request.ParentFolderIds[0].Id = ExchangeWebServices.DistinguishedFolderIdNameType.inbox;
+                    response = esb.FindItem(request);
+                    responseMessage = (ExchangeWebServices.FindItemResponseMessageType)response.ResponseMessages.Items[0];
+                }
 
-                    //is https needed
-                    if (prefs.Secure) { httpOrhttps = "https://"; }
+                // enumerate the search results
+                if (responseMessage.RootFolder != null)
+                {
+                    bool needToSetLampOn = false;          //is the mwi lamp currentlyOff, if true turn on 
+                    int intUnreadVM = 0;                   //number of unread voice messages
+                    ExchangeWebServices.ArrayOfRealItemsType rootFolderItems = (ExchangeWebServices.ArrayOfRealItemsType)responseMessage.RootFolder.Item;
+                    ExchangeWebServices.ItemType[] items = rootFolderItems.Items;
+                    UMUser umUser;
 
-                    //setup URL
-                    esb.Url = httpOrhttps + prefs.ExchangeServer + "/ews/exchange.asmx";
-                    esb.Credentials = nc;
-                    esb.ExchangeImpersonation = new ExchangeWebServices.ExchangeImpersonationType();
-
-                    //estabilsh a connection with Exchange Server
-                    esb.ExchangeImpersonation.ConnectingSID = new ExchangeWebServices.ConnectingSIDType();
-                    esb.ExchangeImpersonation.ConnectingSID.PrimarySmtpAddress = u.EMail;
-
-                    //Create FindItem request
-                    ExchangeWebServices.FindItemType request = new ExchangeWebServices.FindItemType();
-                    // Default behavior is to only search files. Deep traveral also searches subfolders.
-                    request.Traversal = ExchangeWebServices.ItemQueryTraversalType.Shallow;
-
-                    // Request properties defined in the folders. Default returns only itemId and changeKey
-                    request.ItemShape = new ExchangeWebServices.ItemResponseShapeType();
-                    request.ItemShape.BaseShape = ExchangeWebServices.DefaultShapeNamesType.AllProperties;
-
-                    // Define the properties returned in the FindItem response
-                    ExchangeWebServices.PathToExtendedFieldType volMsgBytes = new ExchangeWebServices.PathToExtendedFieldType();
-
-                    // Define outlook Voice Message
-                    volMsgBytes.PropertyTag = "0x0FFF";
-                    volMsgBytes.PropertyType = ExchangeWebServices.MapiPropertyTypeType.Binary;
-
-                    request.ItemShape.AdditionalProperties = new ExchangeWebServices.BasePathToElementType[] { volMsgBytes }; // append the path to the AdditionalProperties array
-
-
-                    // We only want to search in our Voicemail Folder in the user inbox
-                    request.ParentFolderIds = new ExchangeWebServices.DistinguishedFolderIdType[1];
-                    request.ParentFolderIds[0] = new ExchangeWebServices.DistinguishedFolderIdType();
-                    request.ParentFolderIds[0].Id = ExchangeWebServices.DistinguishedFolderIdNameType.voicemail; // specify which folder to search
-
-                    // Build the restriction
-                    ExchangeWebServices.RestrictionType restriction = new ExchangeWebServices.RestrictionType();
-                    ExchangeWebServices.IsEqualToType isEqualRestriction = new ExchangeWebServices.IsEqualToType();
-
-                    ExchangeWebServices.PathToUnindexedFieldType readStatus = new ExchangeWebServices.PathToUnindexedFieldType();
-                    readStatus.FieldURI = ExchangeWebServices.UnindexedFieldURIType.messageIsRead;
-
-                    ExchangeWebServices.FieldURIOrConstantType compareValue = new ExchangeWebServices.FieldURIOrConstantType();
-                    ExchangeWebServices.ConstantValueType remoteConstant = new ExchangeWebServices.ConstantValueType();
-                    remoteConstant.Value = "0"; // remote message IsRead to false
-
-                    compareValue.Item = remoteConstant;
-                    isEqualRestriction.Item = readStatus;
-                    isEqualRestriction.FieldURIOrConstant = compareValue; // where remote messageIsRead =false
-
-                    restriction.Item = isEqualRestriction;
-                    request.Restriction = restriction;
-
-                    // add the FindItemRequest
-                    ExchangeWebServices.FindItemResponseType response = esb.FindItem(request);
-                    ExchangeWebServices.FindItemResponseMessageType responseMessage = (ExchangeWebServices.FindItemResponseMessageType)response.ResponseMessages.Items[0];
-
-                    //if the “ErrorFolderNotFound” response code is returned
-                    //it is likly the user does not have a mailbox on the exchange server we are trying to connect to.
-                    if (responseMessage.ResponseCode == ExchangeWebServices.ResponseCodeType.ErrorFolderNotFound)
+                    //enumerate items
+                    if (items != null)
                     {
-                        //search inbox for for voicemail
-                        request.ParentFolderIds[0].Id = ExchangeWebServices.DistinguishedFolderIdNameType.inbox;
-                        response = esb.FindItem(request);
-                        responseMessage = (ExchangeWebServices.FindItemResponseMessageType)response.ResponseMessages.Items[0];
-                    }
-
-                    // enumerate the search results
-                    if (responseMessage.RootFolder != null)
-                    {
-                        bool needToSetLampOn = false;          //is the mwi lamp currentlyOff, if true turn on 
-                        int intUnreadVM = 0;                   //number of unread voice messages
-                        ExchangeWebServices.ArrayOfRealItemsType ewst = new ExchangeWebServices.ArrayOfRealItemsType();
-                        ewst = ((ExchangeWebServices.ArrayOfRealItemsType)(responseMessage.RootFolder.Item));
-                        ExchangeWebServices.ItemType[] items = ewst.Items;
-                        UMUser umUser;
-
-                        //enumerate items
-                        if (items != null)
+                        u.VoiceMessageIDs.Clear();
+                        foreach (ExchangeWebServices.ItemType item in items)
                         {
-                            u.VoiceMessageIDs.Clear();
-                            foreach (ExchangeWebServices.ItemType item in items)
+                            //voice message found
+                            if (item.ItemClass == "IPM.Note.Microsoft.Voicemail.UM" || item.ItemClass == "IPM.Note.Microsoft.Voicemail.UM.CA")
                             {
-                                //voice message found
-                                if (item.ItemClass == "IPM.Note.Microsoft.Voicemail.UM" || item.ItemClass == "IPM.Note.Microsoft.Voicemail.UM.CA")
-                                {
-                                    intUnreadVM += 1;
-                                    if (needToSetLampOn == false) { needToSetLampOn = true; }
+                                intUnreadVM += 1;
+                                if (needToSetLampOn == false) { needToSetLampOn = true; }
 
-                                    //add voice message ids to the UMuser object
-                                    //this will lettup when playing the message later on
-                                    if (item.ExtendedProperty != null)
+                                //add voice message ids to the UMuser object
+                                //this will lettup when playing the message later on
+                                if (item.ExtendedProperty != null)
+                                {
+                                    if (item.ExtendedProperty.Length > 0)
                                     {
-                                        if (item.ExtendedProperty.Length > 0)
-                                        {
-                                            string[] id = { item.ItemId.Id, (string)item.ExtendedProperty[0].Item };
-                                            u.VoiceMessageIDs.Add(id);
-                                        }
+                                        string[] id = { item.ItemId.Id, (string)item.ExtendedProperty[0].Item };
+                                        u.VoiceMessageIDs.Add(id);
                                     }
                                 }
                             }
-
-                            items = null;
-                            request = null;
-                            restriction = null;
-                            isEqualRestriction = null;
-                            readStatus = null;
-                            compareValue = null;
-                            remoteConstant = null;
-                            responseMessage = null;
-                            ewst = null;
-
-                            esb.Dispose();
                         }
 
-                        //get current in memory records of this UMUser
-                        if (umUsers.GetUMUser(u.AdsPath, out umUser))
+                        items = null;
+                        request = null;
+                        restriction = null;
+                        isEqualRestriction = null;
+                        readStatus = null;
+                        compareValue = null;
+                        unreadConstant = null;
+                        responseMessage = null;
+                        rootFolderItems = null;
+
+                        esb.Dispose();
+                    }
+
+                    //get current in memory records of this UMUser
+                    if (umUsers.GetUMUser(u.AdsPath, out umUser))
+                    {
+                        umUser.UnreadVM = intUnreadVM.ToString();
+                        umUser.VoiceMessageIDs = u.VoiceMessageIDs;      //store newly created vm id's
+                    }
+
+                    if (umUser != null)
+                    {
+                        //determine if the extension needs a MWI ON command
+                        //otherwise need to MWI OFF command
+                        if (needToSetLampOn && umUser.LampOn == false)
                         {
-                            umUser.UnreadVM = intUnreadVM.ToString();
-                            umUser.VoiceMessageIDs = u.VoiceMessageIDs;      //store newly created vm id's
+                            //lamp is currently Off
+                            //turn it On
+                            SendNotifySipMessage(true, u);
+                            umUser.LampOn = true;
+                            CallPluginUMUserUpdate(umUser);
                         }
 
-                        if (umUser != null)
+                        if (umUser.LampOn && Convert.ToInt16(umUser.UnreadVM) == 0)
                         {
-                            //determine if the extension needs a MWI ON command
-                            //otherwise need to MWI OFF command
-                            if (needToSetLampOn && umUser.LampOn == false)
-                            {
-                                //lamp is currently Off
-                                //turn it On
-                                SendNotifySipMessage(true, u);
-                                umUser.LampOn = true;
-                                CallPluginUMUserUpdate(umUser);
-                            }
-
-                            if (umUser.LampOn && Convert.ToInt16(umUser.UnreadVM) == 0)
-                            {
-                                //no voice mail found but the MWI on lamp is lit
-                                //turn it off
-                                SendNotifySipMessage(false, u);
-                                umUser.LampOn = false;
-                                CallPluginUMUserUpdate(umUser);
-                            }
-                            //if lamp is already on, do nothing
-                            //if no voice leave mwi off, do nothing
+                            //no voice mail found but the MWI on lamp is lit
+                            //turn it off
+                            SendNotifySipMessage(false, u);
+                            umUser.LampOn = false;
+                            CallPluginUMUserUpdate(umUser);
                         }
+                        //if lamp is already on, do nothing
+                        //if no voice leave mwi off, do nothing
+                    }
 
-                        //the below says if the client access server was down,
-                        //reset the timer CheckUMUserForVoiceMailTimer back to 10 seconds.
-                        if (bClientAccessServerDown)
-                        {
-                            bClientAccessServerDown = false;
-                            CheckUMUserForVoiceMailTimer.Change(0, 10000);
-                            eventLog1.WriteEntry("Connection restored, setting thread CheckUMUserForVoiceMailTimer back to 10 seconds.", EventLogEntryType.Information, 252);
-                        }
+                    //the below says if the client access server was down,
+                    //reset the timer CheckUMUserForVoiceMailTimer back to 10 seconds.
+                    if (bClientAccessServerDown)
+                    {
+                        bClientAccessServerDown = false;
+                        CheckUMUserForVoiceMailTimer.Change(0, 10000);
+                        eventLog1.WriteEntry("Connection restored, setting thread CheckUMUserForVoiceMailTimer back to 10 seconds.", EventLogEntryType.Information, 252);
                     }
                 }
             }
@@ -431,29 +424,29 @@ namespace RenroVia
             try
             {
                 //play the message on the specified number
-                string URL = "http://";
+                string httpOrhttps = "http://";
                 System.Xml.XmlDocument postData = new System.Xml.XmlDocument();
                 postData.LoadXml("<?xml version=\"1.0\" encoding=\"utf-8\"?><soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><PlayOnPhone xmlns=\"http://schemas.microsoft.com/exchange/services/2006/messages\"><entryId>" + MsgID + "</entryId><DialString>" + strDialNumber + "</DialString></PlayOnPhone></soap:Body></soap:Envelope>");
 
-                if (prefs.Secure) { URL = "https://"; }
+                if (prefs.Secure) { httpOrhttps = "https://"; }
 
                 NetworkCredential nc = new NetworkCredential(prefs.User, prefs.Password, prefs.Domain);
-                WebRequest wrSoap = WebRequest.Create(URL + prefs.ExchangeServer + "/UnifiedMessaging/service.asmx");
+                WebRequest wrSoap = WebRequest.Create(httpOrhttps + prefs.ExchangeServer + "/UnifiedMessaging/service.asmx");
                 wrSoap.Credentials = nc;
                 wrSoap.Method = "POST";
                 wrSoap.ContentType = "text/xml";
 
-                byte[] b3 = System.Text.Encoding.UTF8.GetBytes(postData.InnerXml);
-                wrSoap.ContentLength = b3.Length;
+                byte[] soapBytes = System.Text.Encoding.UTF8.GetBytes(postData.InnerXml);
+                wrSoap.ContentLength = soapBytes.Length;
 
                 Stream newStream = wrSoap.GetRequestStream();
-                newStream.Write(b3, 0, b3.Length);
+                newStream.Write(soapBytes, 0, soapBytes.Length);
                 newStream.Close();
 
                 WebResponse wrs = wrSoap.GetResponse();
                 wrs.Close();
 
-                b3 = null;
+                soapBytes = null;
                 postData = null;
                 wrSoap = null;
                 nc = null;
@@ -533,12 +526,11 @@ namespace RenroVia
             try
             {
                 //strip off the unsignificant columns
-                string x = "";
                 string[] EumAddress = EUMEntry.Split(';');
-                string[] i = EumAddress[0].Split(':');
-                x = i[1];
-                if (!x.Contains("@")) x = x + "@" + prefs.sipServers.GetHighestPriorityServer().HostName;
-                return x;
+                string[] prefixAndNumber = EumAddress[0].Split(':');
+                string number = prefixAndNumber[1];
+                if (!number.Contains("@")) number = number + "@" + prefs.sipServers.GetHighestPriorityServer().HostName;
+                return number;
 
             }
             catch (System.Exception ex)
@@ -713,49 +705,46 @@ namespace RenroVia
         /// <returns>TRUE if the proxyaddresses could be read</returns>
         private bool GetNumbersAndPrimaryEmail(ResultPropertyValueCollection rpvc, out DirectoryNumbers dirNums, out string PrimaryEmailAddress)
         {
-            unchecked
+            try
             {
-                try
+                DirectoryNumbers dn = new DirectoryNumbers();
+                string email = "";
+
+                foreach (string s in rpvc)
                 {
-                    DirectoryNumbers dn = new DirectoryNumbers();
-                    string e = "";
-
-                    foreach (string s in rpvc)
+                    //strip all the proxyaddresses atributes
+                    if (s.StartsWith("EUM"))
                     {
-                        //strip all the proxyaddresses atributes
-                        if (s.StartsWith("EUM"))
-                        {
-                            //this is the default from address entry (Line/Extn this will be the from)
-                            dn.Insert(0, GetCleanNumber(s));
-                        }
-                        else if (s.StartsWith("eum"))
-                        {
-                            //once default is found then any lower case eum's are users with multiple extensions
-                            dn.Add(GetCleanNumber(s));
+                        //this is the default from address entry (Line/Extn this will be the from)
+                        dn.Insert(0, GetCleanNumber(s));
+                    }
+                    else if (s.StartsWith("eum"))
+                    {
+                        //once default is found then any lower case eum's are users with multiple extensions
+                        dn.Add(GetCleanNumber(s));
 
-                        }
-                        else if (s.StartsWith("SMTP"))
+                    }
+                    else if (s.StartsWith("SMTP"))
+                    {
+                        string[] addressParts = s.Split(':');
+                        if (addressParts.Length == 2)
                         {
-                            string[] x = s.Split(':');
-                            if (x.Length == 2)
-                            {
-                                e = x[1];
-                            }
+                            email = addressParts[1];
                         }
                     }
-
-                    PrimaryEmailAddress = e;
-                    dirNums = dn;
-                    return true;
-
                 }
-                catch (System.Exception ex)
-                {
-                    eventLog1.WriteEntry(ex.Message, EventLogEntryType.Error, 350);
-                    PrimaryEmailAddress = null;
-                    dirNums = null;
-                    return false;
-                }
+
+                PrimaryEmailAddress = email;
+                dirNums = dn;
+                return true;
+
+            }
+            catch (System.Exception ex)
+            {
+                eventLog1.WriteEntry(ex.Message, EventLogEntryType.Error, 350);
+                PrimaryEmailAddress = null;
+                dirNums = null;
+                return false;
             }
         }
 
@@ -819,86 +808,83 @@ namespace RenroVia
         /// <param name="usr">The UMUser object to send to SIP server</param>
         private void SendNotifySipMessage(bool LampOn, UMUser usr)
         {
-            unchecked
+            try
             {
-                try
-                {
-                    SipServer currentsvr = new SipServer();
-                    bool retry = true;
-                    bool specPBXfound = false;
+                SipServer currentsvr;
+                bool retry = true;
+                bool specPBXfound = false;
 
-                    for (int numb = 0; numb < usr.Numbers.Count; numb++)
+                for (int numb = 0; numb < usr.Numbers.Count; numb++)
+                {
+                    if (prefs.specifiedPBXs.Count > 0)
                     {
-                        if (prefs.specifiedPBXs.Count > 0)
+                        SpecifiedPBX spbx = CheckSpecifiedPBX(usr.Numbers[numb]);
+                        if (spbx != null)
                         {
-                            SpecifiedPBX spbx = CheckSpecifiedPBX(usr.Numbers[numb]);
-                            if (spbx != null)
-                            {
-                                //specified pbx found
-                                currentsvr = spbx.PbxToSipServer();
-                                specPBXfound = true;
-                            }
-                            else
-                                currentsvr = DetermineSipServer();
+                            //specified pbx found
+                            currentsvr = spbx.PbxToSipServer();
+                            specPBXfound = true;
                         }
                         else
                             currentsvr = DetermineSipServer();
+                    }
+                    else
+                        currentsvr = DetermineSipServer();
 
-                        //if check server is true, ping server other wise skip
-                        if (prefs.CheckSipServerBeforeSending)
+                    //if check server is true, ping server other wise skip
+                    if (prefs.CheckSipServerBeforeSending)
+                    {
+                        //only try this a 1000 times
+                        retry = true;
+                        int t = 0;
+                        while (retry)
                         {
-                            //only try this a 1000 times
-                            retry = true;
-                            int t = 0;
-                            while (retry)
+                            CheckSipServerStatus(ref currentsvr);
+
+                            if (currentsvr.State == SipServerStates.Up)
                             {
-                                CheckSipServerStatus(ref currentsvr);
-
-                                if (currentsvr.State == SipServerStates.Up)
-                                {
-                                    retry = false;
-                                }
-                                else
-                                {
-                                    //try another server
-                                    currentsvr = DetermineSipServer();
-                                }
-
-                                t++;
-
-                                //timeout after 1000 is reached
-                                if (t == 1000)
-                                    retry = false;
+                                retry = false;
                             }
-                        }
-
-                        if (currentsvr != null)
-                        {
-                            if (prefs.CheckSipServerBeforeSending)
-                            {
-                                //if server is up AND check server is true
-                                if (currentsvr.State == SipServerStates.Up)
-                                {
-                                    //send msg to sip server SipNotifier.exe <ip> <port> <extension> <0||1>
-                                    SendNotifySipMessage(currentsvr.HostName, currentsvr.PortNumber.ToString(), usr.Numbers[numb], LampOn, usr.Name, ref currentsvr, specPBXfound);
-                                }
-                            }
-
-                            //check server is false
                             else
                             {
+                                //try another server
+                                currentsvr = DetermineSipServer();
+                            }
+
+                            t++;
+
+                            //timeout after 1000 is reached
+                            if (t == 1000)
+                                retry = false;
+                        }
+                    }
+
+                    if (currentsvr != null)
+                    {
+                        if (prefs.CheckSipServerBeforeSending)
+                        {
+                            //if server is up AND check server is true
+                            if (currentsvr.State == SipServerStates.Up)
+                            {
+                                //send msg to sip server SipNotifier.exe <ip> <port> <extension> <0||1>
                                 SendNotifySipMessage(currentsvr.HostName, currentsvr.PortNumber.ToString(), usr.Numbers[numb], LampOn, usr.Name, ref currentsvr, specPBXfound);
                             }
                         }
-                        else
-                            eventLog1.WriteEntry("No SIP servers found", EventLogEntryType.Error, 750);
-                    }
 
+                        //check server is false
+                        else
+                        {
+                            SendNotifySipMessage(currentsvr.HostName, currentsvr.PortNumber.ToString(), usr.Numbers[numb], LampOn, usr.Name, ref currentsvr, specPBXfound);
+                        }
+                    }
+                    else
+                        eventLog1.WriteEntry("No SIP servers found", EventLogEntryType.Error, 750);
                 }
-                catch (System.Exception ex)
-                {
-                    eventLog1.WriteEntry("No SIP servers found:" + ex.Message, EventLogEntryType.Error, 750);
-                }
+
+            }
+            catch (System.Exception ex)
+            {
+                eventLog1.WriteEntry("No SIP servers found:" + ex.Message, EventLogEntryType.Error, 750);
             }
 
         }
@@ -1065,12 +1051,12 @@ namespace RenroVia
         /// <returns>A specified PBX found</returns>
         private SpecifiedPBX CheckSpecifiedPBX(string ext)
         {
-            SpecifiedPBX spbx = new SpecifiedPBX();
+            SpecifiedPBX spbx;
             string exten = "";
 
             try
             {
-                exten = ext.Split('@')[0].ToString();
+                exten = ext.Split('@')[0];
             }
             catch (Exception) { }
 
@@ -1109,24 +1095,24 @@ namespace RenroVia
             }
 
             //read all the files in the directory and load them
-            string[] s = Directory.GetFiles(System.Windows.Forms.Application.StartupPath + "\\plugins", "*.dll");
-            for (int i = 0; i < s.Length; i++)
+            string[] pluginFiles = Directory.GetFiles(System.Windows.Forms.Application.StartupPath + "\\plugins", "*.dll");
+            for (int i = 0; i < pluginFiles.Length; i++)
             {
                 try
                 {
                     //load the exe
-                    FileInfo fl = new FileInfo(s[i]);
+                    FileInfo fl = new FileInfo(pluginFiles[i]);
                     System.Reflection.Assembly asm = System.Reflection.Assembly.LoadFile(fl.FullName);
 
                     //get the types from the file
-                    System.Type[] type = asm.GetTypes();
-                    for (int n = 0; n < asm.GetTypes().Length; n++)
+                    System.Type[] types = asm.GetTypes();
+                    for (int n = 0; n < types.Length; n++)
                     {
                         //call the reflection function to get the interface if one exist
-                        if (LoadExchangeMwiPlugins(type[n]))
+                        if (LoadExchangeMwiPlugins(types[n]))
                         {
                             //print to event
-                            eventLog1.WriteEntry("Plugin loaded: " + type[n].Name, EventLogEntryType.Information, 700);
+                            eventLog1.WriteEntry("Plugin loaded: " + types[n].Name, EventLogEntryType.Information, 700);
                         }
                     }
                 }
@@ -1166,7 +1152,7 @@ namespace RenroVia
         {
             for (int i = 0; i < Plugins.Count; i++)
             {
-                Plugins[i].NewUMUserFound((IUMUser)u.CloneUMUser());
+                Plugins[i].NewUMUserFound(u.CloneUMUser());
             }
         }
 
@@ -1175,7 +1161,7 @@ namespace RenroVia
         {
             for (int i = 0; i < Plugins.Count; i++)
             {
-                Plugins[i].UMUserUpdate((IUMUser)u.CloneUMUser());
+                Plugins[i].UMUserUpdate(u.CloneUMUser());
             }
         }
 
@@ -1193,13 +1179,13 @@ namespace RenroVia
         {
             for (int i = 0; i < Plugins.Count; i++)
             {
-                Plugins[i].PreferencesChanged((IPreferences)prefs.ClonePreferences());
+                Plugins[i].PreferencesChanged(prefs.ClonePreferences());
             }
         }
 
         private void PrefFileSystemWatcher1_Changed(object sender, System.IO.FileSystemEventArgs e)
         {
-            Prefs p = new Prefs();
+            Prefs p;
             if (Prefs.LoadPrefs(out p))
             {
                 lock (lockThis)
